@@ -1,4 +1,4 @@
-using Lorbenia.Commons.Configuration.NetworkSettings;
+using Lorbenia.Commons.Configuration;
 using Lorbenia.Beldebex.DUpdater.Utils;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,71 @@
 using System;
+using System.Runtime.InteropServices;
 
-namespace Security.WinTrust
+namespace Lorbenia.Beldebex.DUpdater.Security.WinTrust
 {
+    /// <summary>
+    /// Checks the Authenticode signature embedded in a file through WinVerifyTrust in wintrust.dll.
+    /// </summary>
+    internal static class WinTrust
+    {
+        private static readonly Guid WINTRUST_ACTION_GENERIC_VERIFY_V2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private class WinTrustFileInfo
+        {
+            public uint StructSize = (uint)Marshal.SizeOf(typeof(WinTrustFileInfo));
+            public string FilePath;
+            public IntPtr FileHandle = IntPtr.Zero;
+            public IntPtr KnownSubject = IntPtr.Zero;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private class WinTrustData
+        {
+            public uint StructSize = (uint)Marshal.SizeOf(typeof(WinTrustData));
+            public IntPtr PolicyCallbackData = IntPtr.Zero;
+            public IntPtr SIPClientData = IntPtr.Zero;
+            public WinTrustDataUIChoice UIChoice = WinTrustDataUIChoice.None;
+            public WinTrustDataRevocationChecks RevocationChecks = WinTrustDataRevocationChecks.None;
+            public WinTrustDataChoice UnionChoice = WinTrustDataChoice.File;
+            public IntPtr FileInfoPtr;
+            public WinTrustDataStateAction StateAction = WinTrustDataStateAction.Verify;
+            public IntPtr StateData = IntPtr.Zero;
+            public IntPtr URLReference = IntPtr.Zero;
+            public WinTrustDataProvFlags ProvFlags = WinTrustDataProvFlags.RevocationCheckChainExcludeRoot;
+            public WinTrustDataUIContext UIContext = WinTrustDataUIContext.Execute;
+            public IntPtr SignatureSettings = IntPtr.Zero;
+        }
+
+        [DllImport("wintrust.dll", ExactSpelling = true, SetLastError = false, CharSet = CharSet.Unicode)]
+        private static extern WinVerifyTrustResult WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid actionId, [In, Out] WinTrustData data);
+
+        /// <summary>
+        /// True when the file carries an embedded signature that verifies and chains to a trusted
+        /// root.
+        /// </summary>
+        public static bool VerifyEmbeddedSignature(string filePath)
+        {
+            WinTrustFileInfo fileInfo = new WinTrustFileInfo { FilePath = filePath };
+            WinTrustData data = new WinTrustData();
+            data.FileInfoPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(fileInfo));
+            try
+            {
+                Marshal.StructureToPtr(fileInfo, data.FileInfoPtr, false);
+                WinVerifyTrustResult result = WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, data);
+                // Verify leaves state data open; Close releases it.
+                data.StateAction = WinTrustDataStateAction.Close;
+                WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, data);
+                return result == WinVerifyTrustResult.Success;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(data.FileInfoPtr, typeof(WinTrustFileInfo));
+                Marshal.FreeCoTaskMem(data.FileInfoPtr);
+            }
+        }
+    }
+
     /// <summary>
     /// Specifies the user interface used during the trust verification process.
     /// </summary>

@@ -21,7 +21,7 @@ namespace Lorbenia.Commons.Localization
             { SupportedLanguages.DE, "Der Proxyserver {0} erfordert eine Anmeldung." }
         };
 
-        public static SupportedLanguages CurrentLanguage { get; private set; } = SupportedLanguages.EN;
+        private static SupportedLanguages currentLanguage = SupportedLanguages.EN;
 
         /// <summary>
         /// Case-insensitive match against the enum names; anything else gives EN and false.
@@ -42,12 +42,12 @@ namespace Lorbenia.Commons.Localization
 
         public static void SetLanguage(SupportedLanguages language)
         {
-            CurrentLanguage = language;
+            currentLanguage = language;
         }
 
         internal static string ProxyCredentialsMessage(string proxy)
         {
-            return string.Format(ProxyCredentialsMessages[CurrentLanguage], proxy);
+            return string.Format(ProxyCredentialsMessages[currentLanguage], proxy);
         }
     }
 }

@@ -81,6 +81,7 @@ namespace Lorbenia.Beldebex.DUpdater
 
         public bool CheckForUpdates()
         {
+            bool checkFailed = false;
             try
             {
                 LOG.Info("Checking for update started");
@@ -89,7 +90,8 @@ namespace Lorbenia.Beldebex.DUpdater
                 List<Product> instalatedApplications = getInstalledApplications(Products, CurrentLanguage);
                 foreach (Product product in instalatedApplications)
                 {
-                    checkUpdateProduct(product);
+                    if (!checkUpdateProduct(product))
+                        checkFailed = true;
                 }
             }
             catch (Exception e)
@@ -97,7 +99,7 @@ namespace Lorbenia.Beldebex.DUpdater
                 LOG.Error("Unexpected exception.", e);
                 return false;
             }
-            return true;
+            return !checkFailed;
         }
 
         private bool updateProduct(Product product)
@@ -148,6 +150,7 @@ namespace Lorbenia.Beldebex.DUpdater
                         if (updateInfo is DateTime)
                         {
                             updater.Running = updater.StartUpdate(updateInfo);
+                            exceptionOccurred = false;
                             break;
                         }
                         else if (updateInfo is UpdateInfoEventArgs)
@@ -473,7 +476,7 @@ namespace Lorbenia.Beldebex.DUpdater
         {
             if (langCodeValue != null)
             {
-                int id = Convert.ToInt32(langCodeValue);
+                int id = BitConverter.ToInt32(langCodeValue, 0);
                 return CultureInfo.GetCultureInfo(id)?.Parent.ToString().ToLower();
             }
             return null;

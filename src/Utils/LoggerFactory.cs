@@ -35,6 +35,7 @@ namespace Lorbenia.Beldebex.DUpdater.Utils
          if (key != null)
          {
             path = key.GetValue("Local AppData", "").ToString();
+            key.Close();
          }
 
          if (string.IsNullOrWhiteSpace(path))

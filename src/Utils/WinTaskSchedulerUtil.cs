@@ -200,9 +200,9 @@ namespace Lorbenia.Beldebex.DUpdater.Utils
                process.StartInfo = startInfo;
                process.Start();
             
-               // Waits at most 4 seconds. ExitCode throws if the process is still running, and
-               // that exception is caught below as a failure.
-               bool result = process.WaitForExit(4000); 
+               // Waits until the helper exits, however long the elevation prompt stays open; a
+               // non-zero exit code is a failure.
+               bool result = process.WaitForExit(System.Threading.Timeout.Infinite); 
                if (process.ExitCode != 0)
                   result = false;
 
@@ -391,6 +391,7 @@ namespace Lorbenia.Beldebex.DUpdater.Utils
              {
                  // The second argument is only the fallback when the value is missing.
                  path = key.GetValue("Common AppData", "C:\\ProgramData\\").ToString();
+                 key.Close();
              }
 
              if (string.IsNullOrWhiteSpace(path))

@@ -172,7 +172,7 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
           string str3 = "\"" + str + "\" " + str2;
           if (_autoUpdaterInstance.EnableInstallationLog && Directory.Exists(_autoUpdaterInstance.LoggingPath))
             str3 = str3 + " /log \"" + System.IO.Path.Combine(_autoUpdaterInstance.LoggingPath, "dsuite.log") + "\"";
-          str3 = str3 + " /productname:" + _autoUpdaterInstance.AppTitle;
+          str3 = str3 + " /productname:\"" + _autoUpdaterInstance.AppTitle + "\"";
           str3 = str3 + " /lang:" + LanguageReader.CurrentLanguage;
           str3 = str3 + " /downloadurl:" + _args.DownloadURL;
 
@@ -394,7 +394,10 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
     /// </summary>
     private void DownloadUpdateDialog_WindowClosing(object sender, CancelEventArgs e)
     {
-      if (_webClient.IsBusy)
+      // In a mandatory forced download, closing while Alt or F4 is held is refused, which blocks
+      // Alt+F4; the download then goes on without the abort prompt.
+      bool altF4InForcedDownload = _autoUpdaterInstance.Mandatory && _autoUpdaterInstance.UpdateMode == Mode.ForcedDownload && (Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt) || Keyboard.IsKeyDown(Key.F4));
+      if (!altF4InForcedDownload && _webClient.IsBusy)
       {
         _webClient.CancelAsync();
         bool? nullable = new MessageYesNo(Message.MessageType.Warning,
@@ -415,9 +418,7 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
         }
         LOG.Warn("Downloading interrupted by user.", null);
       }
-      // In a mandatory forced download, closing while Alt or F4 is held is refused, which blocks
-      // Alt+F4.
-      if (_autoUpdaterInstance.Mandatory && _autoUpdaterInstance.UpdateMode == Mode.ForcedDownload && (Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt) || Keyboard.IsKeyDown(Key.F4)))
+      if (altF4InForcedDownload)
       {
         e.Cancel = true;
       }

@@ -250,7 +250,7 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
         private void nudPort_KeyDown(object sender, KeyEventArgs e)
         {
             // Only digit keys reach the box; other keys are swallowed except navigation, modifier,
-            // Escape and Tab keys. Return is always consumed.
+            // Escape, Tab, Delete and Backspace keys. Return is always consumed.
             if ((e.Key < Key.D0 || e.Key > Key.D9) && (e.Key < Key.NumPad0 || e.Key > Key.NumPad9))
             {
                 if (e.Key == Key.Return)
@@ -258,7 +258,7 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
                     if (!String.IsNullOrWhiteSpace(nudPort.Text))
                         try
                         {
-                            Convert.ToUInt16(nudPort.Text, 16);
+                            Convert.ToUInt16(nudPort.Text);
                         }
                         catch
                         {
@@ -269,7 +269,7 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
                 }
                 else if (e.Key != Key.Escape && e.Key != Key.Tab && e.Key != Key.CapsLock && e.Key != Key.LeftShift && e.Key != Key.LeftCtrl && e.Key != Key.LWin &&
                     e.Key != Key.LeftAlt && e.Key != Key.RightAlt && e.Key != Key.RightCtrl && e.Key != Key.RightShift && e.Key != Key.Left && e.Key != Key.Up &&
-                    e.Key != Key.Down && e.Key != Key.Right && e.Key != Key.Return && e.Key != Key.Delete && e.Key != Key.System)
+                    e.Key != Key.Down && e.Key != Key.Right && e.Key != Key.Return && e.Key != Key.Delete && e.Key != Key.Back && e.Key != Key.System)
                 {
                     e.Handled = true;
                 }

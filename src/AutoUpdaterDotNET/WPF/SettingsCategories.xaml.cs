@@ -74,13 +74,24 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
             Tools.ShowSplashWpf();
             // The control is disabled so the check cannot be started twice. StartUpdateManager
             // runs on the UI thread via Dispatcher.Invoke, and the control is re-enabled after it
-            // returns.
+            // returns or fails; a failure closes the splash and is shown.
             this.IsEnabled = false;
             System.Threading.Tasks.Task.Factory.StartNew(() =>
             {
                 this.Dispatcher.Invoke(() =>
                 {
-                    Program.StartUpdateManager(PageSwitcher.pageSwitcher);
+                    try
+                    {
+                        Program.StartUpdateManager(PageSwitcher.pageSwitcher);
+                    }
+                    catch (Exception ex)
+                    {
+                        Tools.CloseSplashWpf();
+                        Message message = new Message(Message.MessageType.Error);
+                        message.MessageDetail = ex.ToString();
+                        message.Owner = PageSwitcher.pageSwitcher;
+                        message.ShowDialog();
+                    }
                     this.IsEnabled = true;
                 });
             });

@@ -313,12 +313,12 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
             {
                 // Either the Full or the Client 4.0 profile is enough. Both keys are read through
                 // the 32-bit registry view.
-                using (var ndpKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4.0\\Full\\"))
+                using (var ndpKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4\\Full\\"))
                 {
                     if (ndpKey != null)
                         return true;
                 }
-                using (var ndpKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4.0\\Client\\"))
+                using (var ndpKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4\\Client\\"))
                 {
                     if (ndpKey != null)
                         return true;

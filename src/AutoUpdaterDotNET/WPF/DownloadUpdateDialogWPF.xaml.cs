@@ -68,8 +68,8 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
         if (!Directory.Exists(_autoUpdaterInstance.DownloadPath))
           Directory.CreateDirectory(_autoUpdaterInstance.DownloadPath);
       }
-      _webClient.DownloadProgressChanged += new EventHandler<FileDownloadProgressChangedEventArgs>(OnDownloadProgressChanged);
-      _webClient.DownloadFileCompleted += new EventHandler<FileDownloadCompletedEventArgs>(WebClientOnDownloadFileCompleted);
+      _webClient.DownloadProgressChanged += OnDownloadProgressChanged;
+      _webClient.DownloadFileCompleted += WebClientOnDownloadFileCompleted;
       _webClient.DownloadFileAsync(uri.AbsoluteUri, _tempFile, null);
     }
     /// <summary>
@@ -79,7 +79,7 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
     private void OnDownloadProgressChanged(object sender, FileDownloadProgressChangedEventArgs e)
     {
       // The first event only records the start time, so no speed is shown for it.
-      if (_startedAt == new DateTime())
+      if (_startedAt == DateTime.MinValue)
       {
         _startedAt = DateTime.Now;        
       }
@@ -87,10 +87,10 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
       {
         // Whole seconds only, so speed appears after one full second; 3 MB after 2.7 s gives 3
         // MB/2, not 3 MB/2.7.
-        long num = (long) (DateTime.Now - _startedAt).TotalSeconds;
-        if (num > 0L)
+        long seconds = (long) (DateTime.Now - _startedAt).TotalSeconds;
+        if (seconds > 0L)
         {
-          long bytesPerSecond = e.BytesReceived/num;
+          long bytesPerSecond = e.BytesReceived/seconds;
           this.Dispatcher.Invoke(new Action(() =>
           {
             labelInformation.Content = string.Format(LanguageReader.GetString("DownloadUpdateDialogWPF.Code.Downloading") + " {0}/s",
@@ -101,19 +101,19 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
       this.Dispatcher.Invoke(new Action(() =>
       {
         labelSize.Content = BytesToString(e.BytesReceived) + " / " + BytesToString(e.TotalBytesToReceive);
-        progressBar.Value = (double)e.ProgressPercentage;
+        progressBar.Value = e.ProgressPercentage;
       }));
     }
-    private void WebClientOnDownloadFileCompleted(object sender, FileDownloadCompletedEventArgs asyncCompletedEventArgs)
+    private void WebClientOnDownloadFileCompleted(object sender, FileDownloadCompletedEventArgs e)
     {
       // Cancellation comes from DownloadUpdateDialog_WindowClosing, which decides whether the
       // window closes.
-      if (asyncCompletedEventArgs.Cancelled)
+      if (e.Cancelled)
         return;
       try
       {
-        if (asyncCompletedEventArgs.ErrorMessage != null)
-          throw asyncCompletedEventArgs.ErrorMessage;
+        if (e.ErrorMessage != null)
+          throw e.ErrorMessage;
         // The checksum is checked on the temp file, before anything is renamed or run.
         if (_args.CheckSum != null)
           CompareChecksum(_tempFile, _args.CheckSum);
@@ -122,17 +122,17 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
           contentDisposition = new ContentDisposition(_webClient.ResponseHeaders["Content-Disposition"]);
         // GetFileName strips any directory part from the server-supplied name, so the file stays
         // in the download folder.
-        string path2 = string.IsNullOrEmpty(contentDisposition?.FileName) ? null : System.IO.Path.GetFileName(contentDisposition.FileName);
+        string fileName = string.IsNullOrEmpty(contentDisposition?.FileName) ? null : System.IO.Path.GetFileName(contentDisposition.FileName);
         // Without a usable Content-Disposition name, the last segment of the response URI path is
         // used.
-        if (string.IsNullOrEmpty(path2))
-          path2 = System.IO.Path.GetFileName(_webClient.ResponseUri.LocalPath);
-        string str = System.IO.Path.Combine(string.IsNullOrEmpty(_autoUpdaterInstance.DownloadPath) ? System.IO.Path.GetTempPath() : _autoUpdaterInstance.DownloadPath, path2);
+        if (string.IsNullOrEmpty(fileName))
+          fileName = System.IO.Path.GetFileName(_webClient.ResponseUri.LocalPath);
+        string filePath = System.IO.Path.Combine(string.IsNullOrEmpty(_autoUpdaterInstance.DownloadPath) ? System.IO.Path.GetTempPath() : _autoUpdaterInstance.DownloadPath, fileName);
         // File.Move fails when the target exists, so an earlier copy is deleted first.
-        if (System.IO.File.Exists(str))
-          System.IO.File.Delete(str);
-        System.IO.File.Move(_tempFile, str);
-        var fileLength = new FileInfo(str).Length;
+        if (System.IO.File.Exists(filePath))
+          System.IO.File.Delete(filePath);
+        System.IO.File.Move(_tempFile, filePath);
+        var fileLength = new FileInfo(filePath).Length;
         LOG.Info($"Update downloaded ({BytesToString(fileLength)}).");
         this.Dispatcher.Invoke(new Action(() =>
         {
@@ -142,46 +142,46 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
         Thread.Sleep(500);
         // An embedded signature is always required; the publisher is checked only when one is
         // configured.
-        if (!WinTrust.VerifyEmbeddedSignature(str)
-          || _autoUpdaterInstance.Publisher != null && !verifyFilePublisher(str, _autoUpdaterInstance.Publisher))
+        if (!WinTrust.VerifyEmbeddedSignature(filePath)
+          || _autoUpdaterInstance.Publisher != null && !verifyFilePublisher(filePath, _autoUpdaterInstance.Publisher))
         {
           LOG.Error("Update file signature or publisher is not valid.", null);
-          throw new MessageException(string.Format(LanguageReader.GetString("DownloadUpdateDialogWPF.Code.InvalidSignatureOrPublisher"), System.IO.Path.GetFileName(str)));
+          throw new MessageException(string.Format(LanguageReader.GetString("DownloadUpdateDialogWPF.Code.InvalidSignatureOrPublisher"), System.IO.Path.GetFileName(filePath)));
         }
-        string str2 = null;
+        string installerArgs = null;
         if (!string.IsNullOrEmpty(_args.InstallerArgs))
-          str2 = _args.InstallerArgs.Replace("%path%", System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName));
+          installerArgs = _args.InstallerArgs.Replace("%path%", System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName));
         // Files that are neither .exe nor .msi are opened directly through the shell with the
         // installer arguments.
         ProcessStartInfo processStartInfo = new ProcessStartInfo()
         {
-          FileName = str,
+          FileName = filePath,
           UseShellExecute = true,
-          Arguments = str2
+          Arguments = installerArgs
         };
-        string extension = System.IO.Path.GetExtension(str);
+        string extension = System.IO.Path.GetExtension(filePath);
         if (extension.Equals(".exe", StringComparison.OrdinalIgnoreCase))
         {
           // An .exe is started through runpackage.exe, written beside the download together with
           // Lorbenia.Commons.UI.dll.
-          string path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(str), "runpackage.exe");
-          System.IO.File.WriteAllBytes(path, Lorbenia.Beldebex.DUpdater.Properties.Resources.runpackage);
-          System.IO.File.WriteAllBytes(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(str), "Lorbenia.Commons.UI.dll"), Lorbenia.Beldebex.DUpdater.Properties.Resources.Lorbenia_Commons_UI);
+          string runPackagePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(filePath), "runpackage.exe");
+          System.IO.File.WriteAllBytes(runPackagePath, Lorbenia.Beldebex.DUpdater.Properties.Resources.runpackage);
+          System.IO.File.WriteAllBytes(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(filePath), "Lorbenia.Commons.UI.dll"), Lorbenia.Beldebex.DUpdater.Properties.Resources.Lorbenia_Commons_UI);
           // The installer path is passed quoted as the launcher's first argument, followed by the
           // installer arguments.
-          string str3 = "\"" + str + "\" " + str2;
+          string arguments = "\"" + filePath + "\" " + installerArgs;
           if (_autoUpdaterInstance.EnableInstallationLog && Directory.Exists(_autoUpdaterInstance.LoggingPath))
-            str3 = str3 + " /log \"" + System.IO.Path.Combine(_autoUpdaterInstance.LoggingPath, "dsuite.log") + "\"";
-          str3 = str3 + " /productname:\"" + _autoUpdaterInstance.AppTitle + "\"";
-          str3 = str3 + " /lang:" + LanguageReader.CurrentLanguage;
-          str3 = str3 + " /downloadurl:" + _args.DownloadURL;
+            arguments = arguments + " /log \"" + System.IO.Path.Combine(_autoUpdaterInstance.LoggingPath, "dsuite.log") + "\"";
+          arguments = arguments + " /productname:\"" + _autoUpdaterInstance.AppTitle + "\"";
+          arguments = arguments + " /lang:" + LanguageReader.CurrentLanguage;
+          arguments = arguments + " /downloadurl:" + _args.DownloadURL;
 
-          LOG.Info("Starting install process: FileName: '" + path + "' Arguments: '" + str3 + "'");
+          LOG.Info("Starting install process: FileName: '" + runPackagePath + "' Arguments: '" + arguments + "'");
           processStartInfo = new ProcessStartInfo()
           {
-            FileName = path,
+            FileName = runPackagePath,
             UseShellExecute = true,
-            Arguments = str3
+            Arguments = arguments
           };
         }
         else if (extension.Equals(".msi", StringComparison.OrdinalIgnoreCase))
@@ -191,12 +191,12 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
           processStartInfo = new ProcessStartInfo()
           {
             FileName = "msiexec",
-            Arguments = "/i \"" + str + "\""
+            Arguments = "/i \"" + filePath + "\""
           };
-          if (!string.IsNullOrEmpty(str2))
-            processStartInfo.Arguments = processStartInfo.Arguments + " " + str2;
+          if (!string.IsNullOrEmpty(installerArgs))
+            processStartInfo.Arguments = processStartInfo.Arguments + " " + installerArgs;
           if (_autoUpdaterInstance.EnableInstallationLog && Directory.Exists(_autoUpdaterInstance.LoggingPath))
-            processStartInfo.Arguments = processStartInfo.Arguments + " /L*V \"" + System.IO.Path.Combine(_autoUpdaterInstance.LoggingPath, System.IO.Path.GetFileNameWithoutExtension(str) + ".log") + "\"";
+            processStartInfo.Arguments = processStartInfo.Arguments + " /L*V \"" + System.IO.Path.Combine(_autoUpdaterInstance.LoggingPath, System.IO.Path.GetFileNameWithoutExtension(filePath) + ".log") + "\"";
           LOG.Info("Starting install process: FileName: 'msiexec' Arguments: '" + processStartInfo.Arguments + "'");
         } 
         if (_autoUpdaterInstance.RunUpdateAsAdmin)
@@ -215,7 +215,7 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
             {
               DialogResult = false;
             }));
-            _webClient = (MyWebClientX) null;
+            _webClient = null;
             return;
           }
           else
@@ -226,9 +226,9 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
           DialogResult = true;
         }));
       }
-      catch (MessageException ex1)
+      catch (MessageException ex)
       {
-        LOG.Error("Message: " + ex1.Message, null);
+        LOG.Error("Message: " + ex.Message, null);
         this.Dispatcher.Invoke(new Action(() =>
         {
           ResultWindow resultWindow = new ResultWindow();
@@ -237,14 +237,14 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
           resultWindow.ShowInTaskbar = false;
           resultWindow.Success = false;
           resultWindow.Caption = LanguageReader.GetString("DownloadUpdateDialogWPF.Title");
-          resultWindow.DescriptionBold = ex1.Message;
+          resultWindow.DescriptionBold = ex.Message;
           resultWindow.ShowManualDownloadInstructions = true;
           resultWindow.DownloadUrl = _args.DownloadURL;
 
           resultWindow.ShowDialog();
           DialogResult = false;
         }));
-        _webClient = (MyWebClientX) null;
+        _webClient = null;
       }
       catch (WebException ex)
       {
@@ -262,7 +262,7 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
           resultWindow.ShowDialog();
           DialogResult = false;
         }));
-        _webClient = (MyWebClientX) null;
+        _webClient = null;
       }
       catch (Exception ex)
       {
@@ -277,7 +277,7 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
           }.ShowDialog();
           DialogResult = false;
         }));
-        _webClient = (MyWebClientX) null;
+        _webClient = null;
       }
       finally
       {
@@ -285,7 +285,7 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
         // check or the abort prompt.
         this.Dispatcher.Invoke(new Action(() =>
         {
-          Closing -= new CancelEventHandler(DownloadUpdateDialog_WindowClosing);
+          Closing -= DownloadUpdateDialog_WindowClosing;
         }));
         this.Dispatcher.Invoke(new Action(() =>
         {
@@ -349,7 +349,7 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
     }
     private static string BytesToString(long byteCount)
     {
-      string[] strArray = new string[7]
+      string[] suffixes = new string[]
       {
         "B",
         "KB",
@@ -361,13 +361,13 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
       };
       // Log of zero is negative infinity, so zero is returned before the unit index is computed.
       if (byteCount == 0L)
-        return "0" + strArray[0];
-      long num1 = Math.Abs(byteCount);
+        return "0" + suffixes[0];
+      long absoluteByteCount = Math.Abs(byteCount);
       // Powers of 1024: 1536 gives index 1 and "1.5 KB". A long stays within EB (index 6).
-      int index = Convert.ToInt32(Math.Floor(Math.Log(num1, 1024.0)));
-      double num2 = Math.Round(num1 / Math.Pow(1024.0, index), 1);
+      int index = Convert.ToInt32(Math.Floor(Math.Log(absoluteByteCount, 1024.0)));
+      double number = Math.Round(absoluteByteCount / Math.Pow(1024.0, index), 1);
       // Invariant culture keeps the decimal point a dot whatever the UI language.
-      return (Math.Sign(byteCount) * num2).ToString((IFormatProvider) CultureInfo.InvariantCulture) + " " + strArray[index];
+      return (Math.Sign(byteCount) * number).ToString(CultureInfo.InvariantCulture) + " " + suffixes[index];
     }
     private static void CompareChecksum(string fileName, CheckSum checksum)
     {
@@ -380,7 +380,7 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
           if (hashAlgorithm != null)
           {
             // The hash is compared as hex without dashes, ignoring case.
-            if (BitConverter.ToString(hashAlgorithm.ComputeHash((Stream) inputStream)).Replace("-", string.Empty).ToLowerInvariant() == checksum.Value.ToLower())
+            if (BitConverter.ToString(hashAlgorithm.ComputeHash(inputStream)).Replace("-", string.Empty).ToLowerInvariant() == checksum.Value.ToLower())
               return;
             throw new Exception("File integrity check failed and reported some errors.");
           }
@@ -400,7 +400,7 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
       if (!altF4InForcedDownload && _webClient.IsBusy)
       {
         _webClient.CancelAsync();
-        bool? nullable = new MessageYesNo(Message.MessageType.Warning,
+        bool? abortConfirmed = new MessageYesNo(Message.MessageType.Warning,
           LanguageReader.GetString("DownloadUpdateDialogWPF.Code.AbortConfirmationText"),
           LanguageReader.GetString("DownloadUpdateDialogWPF.Code.AbortConfirmationCaption"),
           ""
@@ -410,7 +410,7 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
           WindowStartupLocation = WindowStartupLocation.CenterOwner,
           ShowInTaskbar = false
         }.ShowDialog();
-        if (!(nullable ?? false))
+        if (!(abortConfirmed ?? false))
         {
           _webClient.ResumeAsync();
           e.Cancel = true;

@@ -48,8 +48,6 @@ namespace AutoUpdaterDotNET
     /// </summary>
     public class MyWebClientX
     {
-        private const int HTTP_RANGE_NOT_SATISFIABLE = 416;
-
         private readonly object busyLock = new object();
         private Thread worker;
         private CancellationTokenSource cancellation;
@@ -139,7 +137,7 @@ namespace AutoUpdaterDotNET
                     }
                 }
             }
-            catch (WebException e) when (resume && (e.Response as HttpWebResponse) != null && (int)((HttpWebResponse)e.Response).StatusCode == HTTP_RANGE_NOT_SATISFIABLE)
+            catch (WebException e) when (resume && (e.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
             {
                 // The file was already whole when the download was cancelled.
             }

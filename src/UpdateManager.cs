@@ -155,10 +155,10 @@ namespace Lorbenia.Beldebex.DUpdater
                         }
                         else if (updateInfo is UpdateInfoEventArgs)
                         {
-                            UpdateInfoEventArgs ariA = updateInfo as UpdateInfoEventArgs;
-                            if (ariA.IsUpdateAvailable)
+                            UpdateInfoEventArgs updateInfoArgs = updateInfo as UpdateInfoEventArgs;
+                            if (updateInfoArgs.IsUpdateAvailable)
                             {
-                                LOG.Info("Update available for product: " + product.Name + " version: " + ariA.CurrentVersion);
+                                LOG.Info("Update available for product: " + product.Name + " version: " + updateInfoArgs.CurrentVersion);
                             }
                             else
                             {
@@ -166,11 +166,11 @@ namespace Lorbenia.Beldebex.DUpdater
                             }
                             if (updateInfosAvailable.Count == 0)
                             {
-                                updateInfosAvailable.AddFirst(ariA);
+                                updateInfosAvailable.AddFirst(updateInfoArgs);
                             }
                             else
                             {
-                                updateInfosAvailable.AddLast(ariA);
+                                updateInfosAvailable.AddLast(updateInfoArgs);
                             }
                         }
 
@@ -260,10 +260,10 @@ namespace Lorbenia.Beldebex.DUpdater
 
                         if (updateInfo is UpdateInfoEventArgs)
                         {
-                            UpdateInfoEventArgs ariA = updateInfo as UpdateInfoEventArgs;
-                            if (ariA.IsUpdateAvailable)
+                            UpdateInfoEventArgs updateInfoArgs = updateInfo as UpdateInfoEventArgs;
+                            if (updateInfoArgs.IsUpdateAvailable)
                             {
-                                LOG.Info("Update available for product: " + product.Name + " version: " + ariA.CurrentVersion);
+                                LOG.Info("Update available for product: " + product.Name + " version: " + updateInfoArgs.CurrentVersion);
                                 this.isAnyUpdateAvailableFlag = true;
                             }
                             else

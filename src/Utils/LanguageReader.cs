@@ -121,10 +121,9 @@ namespace Lorbenia.Beldebex.DUpdater.Utils
             {
                 // Failures are written to the Windows event log and not rethrown, so callers
                 // cannot tell that loading failed.
-                EventLogEntryType Err = EventLogEntryType.Error;
                 EventLog elog = new EventLog();
                 elog.Source = "Application";
-                elog.WriteEntry(Environment.NewLine + "DSigner-Xades .NET ErrorLog: LanguageReader.SetLanguage: " + Environment.NewLine + ex.ToString(), Err);
+                elog.WriteEntry(Environment.NewLine + "DSigner-Xades .NET ErrorLog: LanguageReader.SetLanguage: " + Environment.NewLine + ex.ToString(), EventLogEntryType.Error);
             }
         }
 

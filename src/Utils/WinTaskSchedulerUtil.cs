@@ -274,7 +274,7 @@ namespace Lorbenia.Beldebex.DUpdater.Utils
          xmlDoc.Load(taskFilePath);
 
          XmlNamespaceManager nsmgr = new XmlNamespaceManager(xmlDoc.NameTable);
-         nsmgr.AddNamespace("task", @"http://schemas.microsoft.com/windows/2004/02/mit/task");
+         nsmgr.AddNamespace("task", taskNs);
 
 
          // delete all child nodes

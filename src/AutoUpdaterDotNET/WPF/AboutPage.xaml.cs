@@ -63,8 +63,7 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
             using (var stream = assembly.GetManifestResourceStream(resourceName))
             using (var reader = new StreamReader(stream))
             {
-                string result = reader.ReadToEnd();
-                tbLicense.Text = result;
+                tbLicense.Text = reader.ReadToEnd();
             }
         }
 

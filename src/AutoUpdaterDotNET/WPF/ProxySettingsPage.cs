@@ -296,7 +296,7 @@ namespace Lorbenia.Beldebex.DUpdater.AutoUpdaterDotNET.WPF
                     try
                     {
                         Int32 port = Convert.ToInt32(nudPort.Text);
-                        if (port < 0 || port > 0xFFFF)
+                        if (port < 0 || port > System.Net.IPEndPoint.MaxPort)
                         {
                             lblIncorrectPort.Visibility = Visibility.Visible;
                             ret = false;

@@ -72,6 +72,12 @@ namespace Lorbenia.Beldebex.DUpdater.Tests
                 Assert.Null(result.ErrorMessage);
                 Assert.Equal(new[] { "bytes=" + partLength + "-" }, server.Ranges.ToArray());
                 Assert.Equal(Content, File.ReadAllBytes(file));
+
+                // A file that is already whole is answered 416, which ends the resume without error.
+                webClient.ResumeAsync();
+                result = waitFor(completed);
+                Assert.Null(result.ErrorMessage);
+                Assert.Equal(Content, File.ReadAllBytes(file));
             }
             File.Delete(file);
         }

@@ -8,7 +8,7 @@ namespace Lorbenia.Beldebex.DUpdater.Tests
 {
     /// <summary>
     /// Serves one file on 127.0.0.1, from the offset of a "Range: bytes=N-" request when one is
-    /// sent, and keeps the ranges asked for.
+    /// sent (416 when N is past its end), and keeps the ranges asked for.
     /// </summary>
     internal sealed class LocalServer : IDisposable
     {
@@ -57,6 +57,12 @@ namespace Lorbenia.Beldebex.DUpdater.Tests
             {
                 Ranges.Enqueue(range);
                 from = int.Parse(range.Substring("bytes=".Length).TrimEnd('-'));
+                if (from >= content.Length)
+                {
+                    context.Response.StatusCode = 416;
+                    context.Response.Close();
+                    return;
+                }
                 context.Response.StatusCode = 206;
                 context.Response.AddHeader("Content-Range", "bytes " + from + "-" + (content.Length - 1) + "/" + content.Length);
             }
